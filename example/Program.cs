@@ -13,7 +13,10 @@ unsafe class Program
     static ATL.CString* Text(string value)
     {
         var text = (ATL.CString*)Native_Alloc(4);
-        CString_Set(text, value);
+        fixed (char* chars = value)
+        {
+            CString_Assign(text, chars);
+        }
         return text;
     }
 
