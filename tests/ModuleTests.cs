@@ -42,9 +42,10 @@ public unsafe class ModuleTests
         Assert.Same(dialog, OptionsDialogRoot_Get(root));
         Assert.Same(dialog, OptionsDialogRoot_GetTarget(root));
         OptionsDialogRoot_Destroy(root);
-        ManagedObjectRoot_Construct((ManagedObjectRoot*)root);
-        ManagedObjectRoot_Destroy((ManagedObjectRoot*)root);
         Assert.Equal(0, *(int*)root);
+        ManagedObjectRoot_Destroy(ManagedObjectRoot_Construct((ManagedObjectRoot*)root));
+        Assert.Equal(0, *(int*)root);
+        Assert.False(COptionsDlg_GetStateFlag((COptionsDlg*)root));
         *((byte*)root + 28) = 1;
         Assert.True(COptionsDlg_GetStateFlag((COptionsDlg*)root));
     }
@@ -138,9 +139,9 @@ public unsafe class ModuleTests
         Window first = Item(page, 3159), second = Item(page, 3160);
         Command(page, 3161, 0);
         Command(page, 3163, 0);
-        second.Rows[2].Check = 0;
+        second.Rows[0].Check = 0;
         CPluginsPage_StoreCheckStates((CPluginsPage*)page, (CCheckListBox*)(page + 504), (SearchPluginsMap*)map);
-        Assert.True(first.Rows[0].Check == 1 && *SearchPluginsMap_At((SearchPluginsMap*)map, 22) && !*SearchPluginsMap_At((SearchPluginsMap*)map, 23));
+        Assert.True(first.Rows[0].Check == 1 && *SearchPluginsMap_At((SearchPluginsMap*)map, 22) && !*SearchPluginsMap_At((SearchPluginsMap*)map, 21));
         first.Sel = 0;
         second.Sel = 2;
         Command(page, 3160, 1);
@@ -149,7 +150,7 @@ public unsafe class ModuleTests
         Command(page, 3164, 0);
         Assert.Equal(new uint[] { 21, 23, 22 }, second.Rows.ConvertAll(row => row.Data));
         Assert.Equal("row23", second.Rows[1].Text);
-        Assert.True(second.Sel == 1 && second.Rows[1].Check == 0);
+        Assert.True(second.Sel == 1 && second.Rows[1].Check == 1);
         second.Sel = 0;
         Command(page, 3164, 0);
         Assert.Equal(21u, second.Rows[0].Data);
@@ -209,7 +210,7 @@ public unsafe class ModuleTests
         config[4] = 1;
         CRadioAndWishPage_InitFromConfig((CRadioAndWishPage*)page, (CConfigData*)config);
         Assert.Equal(1, Item(page, 3326).Check);
-        Item(page, 3326).Check = 0;
+        *(int*)(page + 576) = 0;
         Command(page, 3044, 0);
         Assert.True(Item(page, 3326).Check == 1 && Item(page, 3302).Enabled);
         Command(page, 3296, 0);
