@@ -127,10 +127,7 @@ internal unsafe partial class Module1
     internal static uint CArchive_ReadCount(CArchive* archive)
     {
         uint count = 0;
-        if (CArchive_Read(archive, &count, 4u) != 4u)
-        {
-            AfxThrowArchiveException(3, 0);
-        }
+        CArchive_Read(archive, &count, 4u);
         return count;
     }
 

@@ -117,7 +117,9 @@ public unsafe class ModuleTests
         *(ATL.CString**)(info + 4) = *(ATL.CString**)Text("device");
         DeviceUIInfo_Destruct((COutputAndMOPage.DeviceUIInfo*)info);
         Assert.Equal(0, *(int*)(info + 4));
+        *(ATL.CString**)(info + 4) = *(ATL.CString**)Text("folder");
         CBrowseFolderWithEditDlg_Destruct((CBrowseFolderWithEditDlg*)info);
+        Assert.Equal(0, *(int*)(info + 4));
         int* counter = stackalloc int[] { 0, 6, 1 };
         int* pointer = stackalloc int[] { 0, (int)counter };
         OutputDeviceSharedPtr_Destroy((boost.OutputDeviceSharedPtr*)pointer);
