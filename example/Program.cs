@@ -6,7 +6,7 @@ using static Module1;
 
 unsafe class Program
 {
-    static Window Item(byte* page, int id) => Windows[Window_Child((CWnd*)page, id) - 1];
+    static Window Item(byte* page, int id) => Window_Item((CWnd*)page, id);
 
     static void Send(byte* page, int id, int code, int* header = null) => SendMessageW(*(HWND__**)(page + 32), header == null ? 273u : 78u, (uint)(code << 16 | id), (int)header);
 

@@ -56,6 +56,11 @@ internal unsafe partial class Module1
         return Windows.FindIndex(w => w.Parent == hwnd && w.Id == id) + 1;
     }
 
+    internal static Window Window_Item(CWnd* dialog, int id)
+    {
+        return Windows[Window_Child(dialog, id) - 1];
+    }
+
     private static IntPtr Method_Address(string name)
     {
         MethodInfo method = typeof(Module1).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic);
@@ -130,7 +135,7 @@ internal unsafe partial class Module1
 
     internal static void DDX_Text(CDataExchange* pDX, int id, ATL.CString* value)
     {
-        Window control = Windows[Window_Child(*(CWnd**)((byte*)pDX + 4), id) - 1];
+        Window control = Window_Item(*(CWnd**)((byte*)pDX + 4), id);
         if (*(int*)pDX != 0)
         {
             CString_Set(value, control.Text);
@@ -143,7 +148,7 @@ internal unsafe partial class Module1
 
     internal static void DDX_Check(CDataExchange* pDX, int id, int* value)
     {
-        Window control = Windows[Window_Child(*(CWnd**)((byte*)pDX + 4), id) - 1];
+        Window control = Window_Item(*(CWnd**)((byte*)pDX + 4), id);
         if (*(int*)pDX != 0)
         {
             *value = control.Check;

@@ -16,7 +16,7 @@ public unsafe class ModuleTests
         return page;
     }
 
-    static Window Item(byte* dialog, int id) => Windows[Window_Child((CWnd*)dialog, id) - 1];
+    static Window Item(byte* dialog, int id) => Window_Item((CWnd*)dialog, id);
 
     static void AddRows(byte* dialog, int id, params uint[] data)
     {
