@@ -355,7 +355,7 @@ internal unsafe partial class Module1
     internal static int CBitmap_LoadBitmap(CBitmap* bitmap, uint nIDResource)
     {
         // The result is 0 when the bitmap cannot be loaded.
-        return CGdiObject_Attach((CGdiObject*)bitmap, (void*)LoadBitmapW(AfxFindResourceHandle((ushort)nIDResource, 2), (ushort)nIDResource));
+        return CGdiObject_Attach((CGdiObject*)bitmap, LoadBitmapW(AfxFindResourceHandle((ushort)nIDResource, 2), (ushort)nIDResource));
     }
 
     internal static int CListCtrl_GetNextSelectedItem(CListCtrl* list, __POSITION** pos)
@@ -508,7 +508,7 @@ internal unsafe partial class Module1
         {
             return false;
         }
-        *(int*)uiDllId = (int)CListCtrl_GetItemData((CListCtrl*)((byte*)page + 680), nListIndex);
+        *uiDllId = CListCtrl_GetItemData((CListCtrl*)((byte*)page + 680), nListIndex);
         return true;
     }
 
