@@ -244,7 +244,6 @@ internal unsafe partial class Module1
 
     internal static void COutputAndMOPage_OnDblClkOutputSettings(COutputAndMOPage* page, tagNMHDR* pNMHDR, int* pResult)
     {
-        tagNMITEMACTIVATE* pNMItemActivate = (tagNMITEMACTIVATE*)pNMHDR;
         *pResult = 0;
     }
 

@@ -15,7 +15,6 @@ internal struct CCheckListBox { }
 internal struct CDataExchange { }
 internal struct HWND__ { }
 internal struct tagNMHDR { }
-internal struct tagNMITEMACTIVATE { }
 
 internal unsafe partial class Module1
 {
